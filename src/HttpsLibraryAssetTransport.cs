@@ -5,7 +5,6 @@ using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using LanneVo.App;
 
 namespace LanneVo.Windows {
     public sealed class HttpsLibraryAssetTransport : ILibraryAssetTransport {

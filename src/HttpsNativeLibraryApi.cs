@@ -66,7 +66,7 @@ namespace LanneVo.Windows
             using (CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(cancellation))
             using (HttpClientHandler handler = HttpsLibraryAssetTransport.CreateHandler())
             using (HttpClient client = new HttpClient(handler, false))
-            using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, new Uri("https://203.0.113.10" + path))) {
+            using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, new Uri(NativeLibraryAuthority.Origin + path))) {
                 ActiveResponse active = new ActiveResponse(client);
                 // Caps each request at 30 seconds. For example, 12.5 s remaining gives 12.5 s, and
                 // 90 s remaining gives 30 s.

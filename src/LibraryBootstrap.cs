@@ -23,7 +23,7 @@ namespace LanneVo.Windows
             var authority = new NativeLibraryAuthority(parsed, new HttpsNativeLibraryApi(), new DpapiRefreshStore());
             return new WindowsLibraryHostConfiguration(
                 parsed, authority,
-                new HttpsLibraryAssetTransport(new[] { "https://203.0.113.10" }, authority.Revoke));
+                new HttpsLibraryAssetTransport(new[] { NativeLibraryAuthority.Origin }, authority.Revoke));
         }
 
         /// <summary>

@@ -49,8 +49,8 @@ namespace LanneVo.Windows
             {
                 // The link target follows the current mode, so it must read updateMode at click
                 // time rather than at construction.
-                try { System.Diagnostics.Process.Start("https://203.0.113.10" + (updateMode ? "/#download" : "/#account")); }
-                catch { Message = "Open https://203.0.113.10/#account in your browser."; }
+                try { System.Diagnostics.Process.Start(NativeLibraryAuthority.Origin + (updateMode ? "/#download" : "/#account")); }
+                catch { Message = "Open " + NativeLibraryAuthority.Origin + "/#account in your browser."; }
             };
             message.Location = new Point(0, 246); message.Size = new Size(420, 40); message.ForeColor = Color.FromArgb(160, 168, 178);
             card.Controls.AddRange(new Control[] { logo, title, emailLabel, email, passwordLabel, password, signup, message });

@@ -197,7 +197,7 @@ namespace LanneVo.Windows
             if (authBusy || closing || library == null || library.NativeAuthority == null) return;
             if (updateRequired)
             {
-                try { Process.Start("https://203.0.113.10/#download"); }
+                try { Process.Start(NativeLibraryAuthority.Origin + "/#download"); }
                 catch { loginPanel.Message = "Open the LANNEVO website downloads."; }
                 return;
             }
@@ -501,7 +501,7 @@ namespace LanneVo.Windows
         {
             ResourceRequest request;
             return ResourceRequestPolicy.TryParse("GET", url, out request)
-                && request.Kind == ResourceRequestKind.Root && request.Path == "/";
+                && request.Kind == ResourceRequestKind.StaticFile && request.Path == "/";
         }
 
         /// <summary>
@@ -675,12 +675,12 @@ namespace LanneVo.Windows
                 request.Kind != ResourceRequestKind.Tile))
                 return;
             // The document IDs "layout" and "schematic" pick those views. Any other ID is recorded
-            // as the primary view.
+            // as the bitmap view.
             LibraryRenderView view = request.DocumentID == "layout"
                 ? LibraryRenderView.Layout
                 : request.DocumentID == "schematic"
                 ? LibraryRenderView.Schematic
-                : LibraryRenderView.Primary;
+                : LibraryRenderView.Bitmap;
             LibraryRenderDiagnostics.Shared.Record(
                 phase,
                 view,
@@ -733,7 +733,8 @@ namespace LanneVo.Windows
                     LibraryRenderDiagnostics.Shared.Record(
                         LibraryRenderPhase.PolicyRejected,
                         LibraryRenderView.Unknown,
-                        0
+                        0,
+                        null
                     );
                     return;
                 }

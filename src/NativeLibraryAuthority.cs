@@ -11,7 +11,7 @@ namespace LanneVo.Windows {
 
     [DebuggerDisplay("Native library authority (redacted)")]
     public sealed class NativeLibraryAuthority : ILibraryAssetAuthority {
-        public const string Origin = "https://203.0.113.10";
+        public static readonly string Origin = System.Configuration.ConfigurationManager.AppSettings["LibraryOrigin"] ?? "https://203.0.113.10";
         private readonly WindowsLibraryCatalog catalog;
         private readonly Dictionary<string, string> phones;
         private readonly INativeLibraryApi api;
@@ -264,7 +264,7 @@ namespace LanneVo.Windows {
                 }
                 Require(Text(account, "email") == normalized &&
                     account.Values.TryGetValue("emailVerified", out var verified) &&
-                    verified is bool && !(bool)verified);
+                    verified is bool && (bool)verified);
                 AcceptSession(Map(response, "session"), started, false, transition);
                 lock (gate) {
                     // A transition racing with login would leave the session owned by someone

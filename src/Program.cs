@@ -595,4 +595,37 @@ namespace LanneVo.Windows
             return output;
         }
     }
+
+    /// <summary>
+    /// Values run from zero in declaration order, so reordering renumbers every later kind.
+    /// </summary>
+    public enum ResourceRequestKind
+    {
+        StaticFile,
+        Index,
+        Quality,
+        Orientation,
+        GeometryAliases,
+        ChipCandidates,
+        LibraryRuntime,
+        LibrarySession,
+        Board,
+        Geometry,
+        Render,
+        Tile,
+    }
+
+    /// <summary>
+    /// The default value zero reads as PairingRequired.
+    /// </summary>
+    public enum NativeLibraryError
+    {
+        PairingRequired,
+        Denied,
+        Unavailable,
+        InvalidResponse,
+        Storage,
+        Timeout,
+        UpdateRequired,
+    }
 }
