@@ -278,12 +278,14 @@ namespace LanneVo.Tests {
                 var before = Ui(() => window.Form.Bounds);
                 window.Core.ChangeFullScreenElement(true).Wait();
                 Assert.Equal(FormBorderStyle.None, Ui(() => window.Form.FormBorderStyle));
-                Assert.Equal(Ui(() => Screen.FromControl(window.Form).Bounds), Ui(() => window.Form.Bounds));
                 Assert.False(Ui(() => Field<Panel>(window.Form, "connectionBar").Visible));
+                window.WaitFor(form => form.Bounds == Screen.FromControl(form).Bounds);
+                // The window manager answers the resize asynchronously; let it settle as a user would.
+                Thread.Sleep(500);
                 window.Core.ChangeFullScreenElement(false).Wait();
                 Assert.Equal(FormBorderStyle.Sizable, Ui(() => window.Form.FormBorderStyle));
                 Assert.Equal(FormWindowState.Normal, Ui(() => window.Form.WindowState));
-                Assert.Equal(before, Ui(() => window.Form.Bounds));
+                window.WaitFor(form => form.Bounds == before);
                 Assert.True(Ui(() => Field<Panel>(window.Form, "connectionBar").Visible));
             }
         }
