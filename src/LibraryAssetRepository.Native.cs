@@ -202,12 +202,12 @@ namespace LanneVo.Windows {
                 try {
                     // The Win32 creation and share values are those of FileMode and FileShare.
                     FileStream stream = new FileStream(path, (FileMode)creation, (access & 0x40000000u) == 0 ? FileAccess.Read : (access & 0x80000000u) == 0 ? FileAccess.Write : FileAccess.ReadWrite, (FileShare)share);
-                    // Mono takes into a FileStream only a handle its own FileStream opened. That
-                    // stream's handle does not own the descriptor, which the stream would close when
-                    // finalized; so the stream is kept from finalizing, and the handle handed out owns
-                    // the descriptor and closes it once.
+                    // The stream is kept from finalizing, and the handle handed out closes the file
+                    // once. Mono takes into a FileStream only a handle its own FileStream opened, and
+                    // that stream's handle does not own the descriptor, so under Mono the handle
+                    // handed out is a new one that owns it.
                     GC.SuppressFinalize(stream);
-                    handle = new SafeFileHandle(stream.SafeFileHandle.DangerousGetHandle(), true);
+                    handle = Type.GetType("Mono.Runtime") == null ? stream.SafeFileHandle : new SafeFileHandle(stream.SafeFileHandle.DangerousGetHandle(), true);
                     FileInformation information;
                     // FileStream follows a link, so the file must also be the entry named by the path.
                     if (!GetFileInformationByHandle(handle, out information) || GetFileType(handle) != 1 || (information.Attributes & 0x410) != 0 || information.Links != 1 || !new Identity(information).SameObject(Named(path))) throw new IOException("The path is no regular file.");
