@@ -5,6 +5,6 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 bash stubs/LibraryServer/cert.sh
 source stubs/display.sh
-trap 'kill "${display_pids[@]}" 2>/dev/null || true' EXIT
 export XDG_DATA_HOME="$(mktemp -d)"
+trap 'kill "${display_pids[@]}" 2>/dev/null || true; rm -rf "$XDG_DATA_HOME"' EXIT
 dotnet test tests/LanneVo.Tests.csproj "$@"
