@@ -15,13 +15,7 @@ namespace LanneVo.Tests {
             using (var reader = new StreamReader(stream)) return reader.ReadToEnd();
         }
 
-        static byte[] Asset(string id) {
-            for (var directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); directory != null; directory = directory.Parent) {
-                string path = Path.Combine(directory.FullName, "stubs", "LibraryServer", "library", id);
-                if (File.Exists(path)) return File.ReadAllBytes(path);
-            }
-            throw new FileNotFoundException(id);
-        }
+        static byte[] Asset(string id) { return LibraryServerFixture.Asset(id); }
 
         [Fact]
         public void EmbeddedCatalogServesItsIndexAndEachBoardsAssetsValidate() {

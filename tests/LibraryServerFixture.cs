@@ -16,17 +16,24 @@ namespace LanneVo.Tests {
     /// answers there, and stops what it started.
     /// </summary>
     public sealed class LibraryServerFixture : IDisposable {
-        readonly string home;
+        /// <summary>The stand-in's folder (stubs/LibraryServer), found above the tests' output.</summary>
+        internal static readonly string Home = FindHome();
         Process server;
+
+        static string FindHome() {
+            var directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(directory.FullName, "stubs", "LibraryServer", "LibraryServer.csproj"))) directory = directory.Parent;
+            return Path.Combine(directory.FullName, "stubs", "LibraryServer");
+        }
+
+        /// <summary>A sample library asset as the stand-in serves it.</summary>
+        internal static byte[] Asset(string id) { return File.ReadAllBytes(Path.Combine(Home, "library", id)); }
 
         public LibraryServerFixture() {
             // The app's origin comes from the tests' App.config; nothing may reach the address the code names.
             if (NativeLibraryAuthority.Origin != "https://localhost") throw new InvalidOperationException("LibraryOrigin must be https://localhost.");
-            var directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(directory.FullName, "stubs", "LibraryServer", "LibraryServer.csproj"))) directory = directory.Parent;
-            home = Path.Combine(directory.FullName, "stubs", "LibraryServer");
             if (!Answers()) {
-                Run("build -nologo -v q \"" + Path.Combine(home, "LibraryServer.csproj") + "\"").WaitForExit();
+                Run("build -nologo -v q \"" + Path.Combine(Home, "LibraryServer.csproj") + "\"").WaitForExit();
                 Start();
             }
         }
@@ -44,7 +51,7 @@ namespace LanneVo.Tests {
         public void Start(string options = "") {
             if (server == null && Answers()) throw new InvalidOperationException("A stand-in started elsewhere holds port 443.");
             Dispose();
-            server = Run("\"" + Path.Combine(home, "bin", "Debug", "net10.0", "LibraryServer.dll") + "\" " + options);
+            server = Run("\"" + Path.Combine(Home, "bin", "Debug", "net10.0", "LibraryServer.dll") + "\" " + options);
             for (int tries = 0; !Answers(); tries++) {
                 if (tries == 300 || server.HasExited) throw new InvalidOperationException("The library stand-in did not start.");
                 Thread.Sleep(100);

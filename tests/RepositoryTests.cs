@@ -27,18 +27,10 @@ namespace LanneVo.Tests {
             internal Func<byte[], byte[]> Alter = body => body;
             public Task<LibraryAssetResponse> StreamAsync(LibraryAssetGrant grant, double deadline, CancellationToken cancellation,
                 Action<byte[], int, int> receive) {
-                byte[] body = Alter(File.ReadAllBytes(Path.Combine(Library(), grant.Selection.AssetID)));
+                byte[] body = Alter(LibraryServerFixture.Asset(grant.Selection.AssetID));
                 receive(body, 0, body.Length);
                 return Task.FromResult(new LibraryAssetResponse(grant.RequestUri, 200, body.Length, false));
             }
-        }
-
-        static string Library() {
-            for (var directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); directory != null; directory = directory.Parent) {
-                string library = Path.Combine(directory.FullName, "stubs", "LibraryServer", "library");
-                if (Directory.Exists(library)) return library;
-            }
-            throw new DirectoryNotFoundException("stubs/LibraryServer/library");
         }
 
         static byte[] Embedded(string name) {
@@ -72,7 +64,7 @@ namespace LanneVo.Tests {
                 WindowsLibraryStore.Board board = await host.Store.LoadBoardAsync(Bind(host.Session), CancellationToken.None);
                 Assert.Equal(Board, board.ID);
                 Assert.Equal(new[] { "schematic", "layout", "bitmap" }, board.Documents.Select(document => document.ID));
-                Assert.Equal(File.ReadAllBytes(Path.Combine(Library(), Metadata)), board.CopyMetadata());
+                Assert.Equal(LibraryServerFixture.Asset(Metadata), board.CopyMetadata());
             }
         }
 

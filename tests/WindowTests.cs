@@ -202,15 +202,9 @@ namespace LanneVo.Tests {
                 Assert.Equal(200, tile.StatusCode);
                 Assert.Equal(new Size(200, 100), PngSize(tile.Bytes));
                 var bitmap = window.Request("/render/" + Alias + "/bitmap/1?epoch=" + epoch);
-                Assert.Equal(File.ReadAllBytes(Path.Combine(LibraryFolder(), "a225f-1390-bitmap.png")), bitmap.Bytes);
+                Assert.Equal(LibraryServerFixture.Asset("a225f-1390-bitmap.png"), bitmap.Bytes);
                 Assert.Equal(503, window.Request("/render/" + Alias + "/layout/2?epoch=" + epoch).StatusCode);
             }
-        }
-
-        static string LibraryFolder() {
-            var directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(directory.FullName, "stubs", "LibraryServer", "library"))) directory = directory.Parent;
-            return Path.Combine(directory.FullName, "stubs", "LibraryServer", "library");
         }
 
         [Fact]
