@@ -141,8 +141,9 @@ namespace LanneVo.Tests {
                 Assert.Equal("Log out", window.Button);
                 Assert.NotNull(new DpapiRefreshStore().Load());
             }
-            // A saved login opens the library without typing; logging out returns to the card and
-            // clears the stored credential.
+            // A saved login opens the library without typing, also after the service restarts; logging
+            // out returns to the card and clears the stored credential.
+            server.Start();
             using (var window = new Window()) {
                 window.WaitForLibrary();
                 Assert.Equal("Library connected", window.Status);

@@ -1,7 +1,8 @@
 // Stand-in for the library sign-in/content service, which cannot be had here. It serves what the
 // client in src/ checks (NativeLibraryAuthority, HttpsNativeLibraryApi, HttpsLibraryAssetTransport,
 // NativeLoginProof, NativeClientVersion): challenges, login, session refresh and logout, grants and
-// asset bytes, over HTTPS on localhost:443, with its state in memory.
+// asset bytes, over HTTPS on localhost:443, with its state in memory but for what a session refresh
+// needs, which sessions.json beside it keeps across restarts.
 // Options: --accepted-versions a,b (default windows-library-r5-v2), --origin (default
 // https://localhost), --accounts FILE, --catalog DIR, --library DIR.
 using System.Buffers.Text;
@@ -51,6 +52,14 @@ var challenges = new Dictionary<string, Challenge>();
 var sessions = new Dictionary<string, Session>();
 var refreshes = new Dictionary<string, Session>();
 var grants = new Dictionary<string, Grant>();
+// Each live session's refresh state, saved whenever a session is rotated or logged out, so a refresh
+// credential stays valid across restarts until it expires, is rotated or is logged out.
+var store = Path.Combine(home, "sessions.json");
+if (File.Exists(store))
+    foreach (var saved in JsonSerializer.Deserialize<Saved[]>(File.ReadAllBytes(store)))
+        if (saved.RefreshUntil > DateTime.UtcNow)
+            refreshes[saved.Refresh] = new Session(saved.Installation) {
+                Epoch = saved.Epoch, Refresh = saved.Refresh, RefreshUntil = saved.RefreshUntil };
 
 // Every request names the client's version; one not accepted is told to update.
 app.Use(async (context, next) => {
@@ -106,6 +115,7 @@ app.MapPost("/v1/session/logout", async context => {
     lock (gate) {
         sessions.Remove(session.Access);
         refreshes.Remove(session.Refresh);
+        Save();
     }
     await Json(context, new { schemaVersion = 1, loggedOut = true });
 });
@@ -165,10 +175,8 @@ Session Bearer(HttpContext context) {
 
 // Gives the session its next epoch and fresh tokens, spending the old ones. Called under gate.
 object Rotate(Session session) {
-    if (session.Access != null) {
-        sessions.Remove(session.Access);
-        refreshes.Remove(session.Refresh);
-    }
+    if (session.Access != null) sessions.Remove(session.Access);
+    if (session.Refresh != null) refreshes.Remove(session.Refresh);
     session.Epoch++;
     session.Access = Token();
     session.Refresh = Token();
@@ -176,10 +184,20 @@ object Rotate(Session session) {
     session.RefreshUntil = DateTime.UtcNow.AddSeconds(2592000);
     sessions[session.Access] = session;
     refreshes[session.Refresh] = session;
+    Save();
     return new {
         schemaVersion = 1, installationID = session.Installation, sessionEpoch = session.Epoch,
         accessToken = session.Access, accessExpiresIn = 900,
         refreshCredential = session.Refresh, refreshExpiresIn = 2592000 };
+}
+
+// Rewrites sessions.json with the sessions whose refresh credential is still valid. Called under gate.
+void Save() {
+    var now = DateTime.UtcNow;
+    File.WriteAllBytes(store + ".new", JsonSerializer.SerializeToUtf8Bytes(refreshes.Values
+        .Where(session => session.RefreshUntil > now)
+        .Select(session => new Saved(session.Installation, session.Epoch, session.Refresh, session.RefreshUntil))));
+    File.Move(store + ".new", store, true);
 }
 
 // The proof NativeLoginProof finds: SHA-256 of the challenge text and the proof nonce starts with 12 zero bits.
@@ -223,6 +241,8 @@ static async Task Json(HttpContext context, object value) {
 sealed record Account(string Id, string Email, string Password, bool EmailVerified);
 
 sealed record Challenge(string Id, string Nonce, string Email, DateTime Until);
+
+sealed record Saved(string Installation, long Epoch, string Refresh, DateTime RefreshUntil);
 
 sealed record Grant(string Token, Session Session, string AssetID, DateTime Until);
 
