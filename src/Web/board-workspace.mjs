@@ -10,17 +10,22 @@ import { loadGeometry, drawGeometry } from '/geometry.mjs';
 import { loadAliases, geometryRef } from '/geometry-reference-aliases.mjs';
 import { loadOrientation } from '/orientation.mjs';
 import { showTools } from '/tool-workspaces.mjs';
-import { show } from '/navigation.mjs';
+import { clear, show } from '/navigation.mjs';
 import { region } from '/workspace-layout.mjs';
 
 // One board: its documents, pages, references, geometry, bitmap colours and tools. Opening a board of
-// another phone selects that phone first, so the board carries the current epoch.
+// another phone selects that phone first, so the board carries the current epoch. Only the last asked
+// board's reply is shown, and only the open board's geometry is drawn; the previous page view is emptied.
 const view = { boardId: null, board: null, doc: null, ref: null, geometry: undefined, parts: null };
+let asked = null;
 
 export async function openBoard(phoneKey, boardId) {
+  asked = boardId;
   setStatus('Opening board…');
+  clear('detail');
   if (session.phoneKey !== phoneKey) await selectPhone(phoneKey);
   const board = await getJSON(withEpoch(`/api/board/${boardId}`));
+  if (asked !== boardId) return;
   const parts = {
     documents: pane('Documents'), reference: pane('Reference'), geometry: pane('Geometry'),
     appearance: pane('Bitmap colours'), tools: pane('Tools'), pages: el('div'),
@@ -44,7 +49,9 @@ export async function openBoard(phoneKey, boardId) {
   if (board.documents.length) openDocument(board.documents[0]).catch((error) => setStatus(error.message));
   try {
     await Promise.all([loadAliases(), loadOrientation()]);
-    view.geometry = await loadGeometry(boardId);
+    const geometry = await loadGeometry(boardId);
+    if (view.boardId !== boardId) return;
+    view.geometry = geometry;
     redraw();
   } catch (error) {
     parts.geometry.body.replaceChildren(el('p', { className: 'note', textContent: error.message }));

@@ -12,6 +12,12 @@ export function initNavigation() {
   region('nav').append(...Object.values(buttons));
 }
 
+// Empties a view and disables its button until the view is shown again.
+export function clear(name) {
+  region(name).replaceChildren();
+  buttons[name].disabled = true;
+}
+
 export function show(name) {
   for (const view of Object.keys(views)) {
     region(view).hidden = view !== name;
