@@ -105,7 +105,7 @@ namespace LanneVo.Windows
                     }
                 }
                 catch (NativeLibraryException) { throw; }
-                catch (OperationCanceledException) {
+                catch (Exception error) when (error is OperationCanceledException || linked.IsCancellationRequested) {
                     // Caller cancellation propagates as cancellation. Only the internal deadline
                     // becomes Timeout.
                     if (cancellation.IsCancellationRequested) throw new OperationCanceledException(cancellation);
