@@ -10,17 +10,12 @@ namespace LanneVo.Tests {
     public class CatalogTests {
         const string Alias = "samsung_a225f_m_mainboard_1390", Plain = "sample_b2_mainboard_0002";
 
-        static string Resource(string name) {
-            using (var stream = typeof(WindowsLibraryCatalog).Assembly.GetManifestResourceStream("LanneVo.Catalog." + name))
-            using (var reader = new StreamReader(stream)) return reader.ReadToEnd();
-        }
-
         static byte[] Asset(string id) { return LibraryServerFixture.Asset(id); }
 
         [Fact]
         public void EmbeddedCatalogServesItsIndexAndEachBoardsAssetsValidate() {
             using (var library = LibraryBootstrap.Create()) {
-                Assert.Equal(Encoding.UTF8.GetBytes(Resource("index.json")),
+                Assert.Equal(RepositoryTests.Embedded("index.json"),
                     library.Catalog.GetPublicMetadata(ResourceRequestKind.Index));
                 Assert.Equal(new[] { Plain, Alias }, library.Catalog.CopyBoardGroups().Keys.OrderBy(id => id, StringComparer.Ordinal));
                 foreach (string id in new[] { Alias, Plain }) {
@@ -38,7 +33,8 @@ namespace LanneVo.Tests {
 
         [Fact]
         public void ParserRefusesEditedCatalogs() {
-            string index = Resource("index.json"), delivery = Resource("delivery.json");
+            string index = Encoding.UTF8.GetString(RepositoryTests.Embedded("index.json")),
+                delivery = Encoding.UTF8.GetString(RepositoryTests.Embedded("delivery.json"));
             string digest = WindowsLibraryCatalog.Parse(Encoding.UTF8.GetBytes(index), Encoding.UTF8.GetBytes(delivery))
                 .GetAssetDescriptor("a225f-1390-schematic.pdf").Sha256;
             Action<string, string> refused = (badIndex, badDelivery) => Assert.Throws<InvalidDataException>(() =>

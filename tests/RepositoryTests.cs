@@ -33,7 +33,8 @@ namespace LanneVo.Tests {
             }
         }
 
-        static byte[] Embedded(string name) {
+        /// <summary>An embedded catalog resource, as LibraryBootstrap reads it.</summary>
+        internal static byte[] Embedded(string name) {
             using (var stream = typeof(WindowsLibraryCatalog).Assembly.GetManifestResourceStream("LanneVo.Catalog." + name))
             using (var copy = new MemoryStream()) { stream.CopyTo(copy); return copy.ToArray(); }
         }
