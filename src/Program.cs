@@ -109,7 +109,6 @@ namespace LanneVo.Windows
         public static bool TryParse(string method, string absoluteUrl, out ResourceRequest request)
         {
             request = null;
-            ulong intent = 0UL;
             string document = null;
             string epoch = null;
             if (!string.Equals(method, "GET", StringComparison.Ordinal)
