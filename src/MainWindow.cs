@@ -562,13 +562,12 @@ namespace LanneVo.Windows
                 if (bootstrapID != null) core.RemoveScriptToExecuteOnDocumentCreated(bootstrapID);
                 bootstrapID = null;
                 string installed = await core.AddScriptToExecuteOnDocumentCreatedAsync(Bootstrap(document));
-                string capturedInstallation = installed;
                 if (closing || failed || !access.IsCurrent(generation))
                 {
-                    core.RemoveScriptToExecuteOnDocumentCreated(capturedInstallation);
+                    core.RemoveScriptToExecuteOnDocumentCreated(installed);
                     return;
                 }
-                bootstrapID = capturedInstallation;
+                bootstrapID = installed;
                 preparedDocument = document;
                 preparedNavigation = true;
                 core.Navigate(Root);
@@ -603,7 +602,7 @@ namespace LanneVo.Windows
         {
             return core.Environment.CreateWebResourceResponse(
                 bytes, code, reason,
-                "Content-Type: " + contentType + "\r\nContent-Security-Policy: default-src 'none'; script-src 'self'; style-src 'self' 'unsafe-inline'; img-src 'self'; connect-src 'self'; object-src 'none'; base-uri 'none'; frame-src 'none'; worker-src 'none'; form-action 'none'; frame-ancestors 'none'\r\nX-Content-Type-Options: nosniff\r\nCache-Control: no-store\r\nReferrer-Policy: no-referrer\r\n");
+                "Content-Type: " + contentType + "\r\n" + Headers);
         }
 
         private CoreWebView2WebResourceResponse JsonResponse(int code, string reason, object body)
@@ -649,7 +648,7 @@ namespace LanneVo.Windows
                 case ResourceRequestKind.Orientation:
                 case ResourceRequestKind.GeometryAliases: return 4 * 1024 * 1024;
                 case ResourceRequestKind.Board: return 16 * 1024 * 1024;
-                case ResourceRequestKind.Geometry: return 64 * 1024 * 1024 + 1024;
+                case ResourceRequestKind.Geometry: return WindowsGeometryDecoder.MaximumResponseBytes;
                 case ResourceRequestKind.Render: return 128 * 1024 * 1024;
                 case ResourceRequestKind.Tile: return 32 * 1024 * 1024;
                 default: return 8 * 1024;
@@ -1102,7 +1101,7 @@ namespace LanneVo.Windows
                 string text = e.WebMessageAsJson;
                 // This cap matches the serializer's MaxJsonLength of 8 * 1024 characters, so a
                 // longer message is dropped before parsing.
-                if (text == null || text.Length > 8192) return;
+                if (text == null || text.Length > json.MaxJsonLength) return;
                 var envelope = json.DeserializeObject(text) as Dictionary<string, object>;
                 object kind, document, body;
                 if (envelope == null || !envelope.TryGetValue("kind", out kind) ||
@@ -1159,8 +1158,8 @@ namespace LanneVo.Windows
                     {
                         if (value.Key != "action" && value.Key != "handle" && value.Key != "model" &&
                             value.Key != "budget" && value.Key != "profileHandle") return;
-                        string text2 = value.Value as string;
-                        if (text2 == null || text2.Length > 512) return;
+                        string field = value.Value as string;
+                        if (field == null || field.Length > 512) return;
                     }
                     action = requestAction as string;
                 }
