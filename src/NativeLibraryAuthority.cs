@@ -514,17 +514,17 @@ namespace LanneVo.Windows {
                 Require(
                     Text(asset, "id") == descriptor.Id && Text(asset, "kind") == descriptor.Kind &&
                     Number(asset, "bytes") == descriptor.Bytes && Text(asset, "sha256") == descriptor.Sha256);
-                var childTtl = Number(response, "expiresIn");
-                var circuit = Text(response, "assetURL");
-                var token2 = Text(response, "grantToken");
+                var grantLifetime = Number(response, "expiresIn");
+                var assetUrl = Text(response, "assetURL");
+                var grantToken = Text(response, "grantToken");
                 Require(
-                    childTtl > 0 && childTtl <= 600 &&
-                    Opaque(token2) && circuit == Origin + "/v1/library/assets/" + descriptor.Id);
+                    grantLifetime > 0 && grantLifetime <= 600 &&
+                    Opaque(grantToken) && assetUrl == Origin + "/v1/library/assets/" + descriptor.Id);
                 lock (gate) {
                     Require(generation == valueGeneration && access == token && epoch == this.epoch);
                     // A grant never outlives its session. With transitionStarted 1000, expiresIn
                     // 600 and accessUntil 1300, it expires at 1300.
-                    var expires = Math.Min(transitionStarted + childTtl, accessUntil);
+                    var expires = Math.Min(transitionStarted + grantLifetime, accessUntil);
                     Require(Now() < expires);
                     // At most 256 grants are tracked. Expired ones are pruned first, and if all
                     // are still live the request fails.
@@ -538,9 +538,9 @@ namespace LanneVo.Windows {
                     }
                     var grant = new LibraryAssetGrant(
                         selection, descriptor.Kind, descriptor.Bytes, descriptor.Sha256, expires,
-                        new Uri(circuit), new Dictionary<string, string> {
+                        new Uri(assetUrl), new Dictionary<string, string> {
                             { "Authorization", "Bearer " + token },
-                            { "X-LANNEVO-Grant", token2 }
+                            { "X-LANNEVO-Grant", grantToken }
                         });
                     // Each grant is tied to this generation, so any later transition makes
                     // Validate reject it.
