@@ -405,8 +405,8 @@ namespace LanneVo.Windows {
                 var rawPages = Array(Get(item, "pages"));
                 Require(rawPages.Count > 0 && rawPages.Count <= 4096);
                 var pages = new List<Page>();
-                foreach (object value2 in rawPages) {
-                    var pageValue = Map(value2);
+                foreach (object rawPage in rawPages) {
+                    var pageValue = Map(rawPage);
                     // Requiring exactly two entries together with Only means a page has exactly
                     // width and height, and nothing else.
                     Require(pageValue.Values.Count == 2 &&
@@ -431,8 +431,8 @@ namespace LanneVo.Windows {
                         rawSource.Count <= pages.Count);
                     source = new List<int>();
                     var seen = new HashSet<int>();
-                    foreach (object value2 in rawSource) {
-                        long selected = Integer(value2);
+                    foreach (object rawSelected in rawSource) {
+                        long selected = Integer(rawSelected);
                         Require(selected > 0 && selected <= pages.Count &&
                             seen.Add((int)selected));
                         source.Add((int)selected);
@@ -440,9 +440,9 @@ namespace LanneVo.Windows {
                 }
                 string[] optional = { "displayName", "boardPart" };
                 foreach (string name in optional) {
-                    object value2;
-                    if (item.Values.TryGetValue(name, out value2))
-                        DisplayText(value2, 512);
+                    object optionalValue;
+                    if (item.Values.TryGetValue(name, out optionalValue))
+                        DisplayText(optionalValue, 512);
                 }
                 var document = new Document(id, kind, asset, pages, source);
                 documents.Add(document);
@@ -489,8 +489,8 @@ namespace LanneVo.Windows {
                 if (link.Values.TryGetValue("sourceComponents", out components)) {
                     var values = Array(components);
                     Require(values.Count <= 4096);
-                    foreach (object value2 in values) {
-                        var component = Map(value2);
+                    foreach (object rawComponent in values) {
+                        var component = Map(rawComponent);
                         Require(component.Values.Count == 4 && Only(component,
                             "face", "renderKey", "id", "sourceRef"));
                         string face = Text(Get(component, "face"));
