@@ -55,10 +55,9 @@ public sealed class WindowsLibraryCatalog {
 
     private WindowsLibraryCatalog(byte[] index, JsonObject summary,
                                   JsonObject delivery) {
-        JsonObject root = delivery;
         // Only rejects unknown keys but does not require any. orientation, geometryAliases and
         // quality may be absent.
-        Require(Only(root, "schemaVersion", "revision", "boards",
+        Require(Only(delivery, "schemaVersion", "revision", "boards",
                      "assets", "orientation", "geometryAliases",
                      "quality"));
         Require(Integer(Get(delivery, "schemaVersion")) == 1L);
@@ -497,13 +496,13 @@ public sealed class WindowsLibraryCatalog {
         private static bool FiniteFloat(string raw) {
             int exponentStart = raw.IndexOfAny(new[]{'e', 'E'});
             int end = exponentStart < 0 ? raw.Length : exponentStart;
-            int fractionDigits = 0;
+            int integerDigits = 0;
             int firstNonZero = -1;
             int digitsSeen = 0;
             bool afterDot = false;
             for (int i = raw[0] == '-' ? 1 : 0; i < end; i++) {
                 if (raw[i] == '.') { afterDot = true; continue; }
-                if (!afterDot) fractionDigits++;
+                if (!afterDot) integerDigits++;
                 if (raw[i] != '0' && firstNonZero < 0)
                     firstNonZero = digitsSeen;
                 digitsSeen++;
@@ -525,7 +524,7 @@ public sealed class WindowsLibraryCatalog {
             // Power of ten of the first significant digit. For "0.00123e5": one digit before the
             // dot, first nonzero digit at index 3, exponent 5, so 1 - 3 - 1 + 5 = 2, i.e. 1.23e2.
             // For "12.5e3": 2 - 0 - 1 + 3 = 4.
-            int decimalExponent = fractionDigits - firstNonZero - 1 +
+            int decimalExponent = integerDigits - firstNonZero - 1 +
                                   exponent;
             // Anything below 1e-400 is far under the smallest double and rounds to zero, which is
             // finite.
