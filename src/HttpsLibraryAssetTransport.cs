@@ -173,18 +173,17 @@ namespace LanneVo.Windows {
                 foreach (KeyValuePair<string, string> pair in prepared.Headers) {
                     // The version header is set only by NativeClientVersion.Apply; a grant may not
                     // supply it.
-                    if (string.Equals(pair.Key, "X-LANNEVO-App-Version", StringComparison.OrdinalIgnoreCase)
+                    if (string.Equals(pair.Key, NativeClientVersion.HeaderName, StringComparison.OrdinalIgnoreCase)
                         || !request.Headers.TryAddWithoutValidation(pair.Key, pair.Value))
                         throw Failure(LibraryAssetRepository.Error.InvalidGrant);
                 }
                 Check(prepared);
-                OwnedIO owned = io;
                 // The response is handed to io only after AwaitOwned returns. Before that, the
                 // retire callback disposes it.
                 HttpResponseMessage response = await AwaitOwned(http.SendAsync(request,
                     HttpCompletionOption.ResponseHeadersRead, io.Stop.Token), prepared, io, value => value.Dispose())
                     .ConfigureAwait(false);
-                owned.Response = response;
+                io.Response = response;
                 return await Consume(prepared, io, receive).ConfigureAwait(false);
             }
             } catch (Exception error) { throw Sanitize(error, prepared); }
@@ -302,10 +301,9 @@ namespace LanneVo.Windows {
                 && authorizationDenied != null) authorizationDenied(plan.Grant);
             Check(plan);
             ResponseHeaders(io.Response, plan);
-            OwnedIO owned = io;
             Stream input = await AwaitOwned(io.Response.Content.ReadAsStreamAsync(), plan, io, stream => stream.Dispose())
                 .ConfigureAwait(false);
-            owned.Input = input;
+            io.Input = input;
             byte[] buffer = new byte[ChunkBytes];
             long transferred = 0;
             while (true) {
