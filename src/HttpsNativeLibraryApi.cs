@@ -22,7 +22,7 @@ namespace LanneVo.Windows
         private static readonly UTF8Encoding Utf8 = new UTF8Encoding(false, true);
         private readonly Func<double> clock;
 
-        public HttpsNativeLibraryApi() : this(delegate { return (double)Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency; }) { }
+        public HttpsNativeLibraryApi() : this(delegate { return (double)Stopwatch.GetTimestamp() / Stopwatch.Frequency; }) { }
         internal HttpsNativeLibraryApi(Func<double> monotonicClock) { clock = monotonicClock; }
 
         /// <summary>

@@ -11,7 +11,7 @@ namespace LanneVo.Windows {
     /// event.
     /// </summary>
     internal sealed class LibraryRenderDiagnostics {
-        internal static readonly LibraryRenderDiagnostics Shared = new LibraryRenderDiagnostics(new Action<byte[]>(WritePrivate));
+        internal static readonly LibraryRenderDiagnostics Shared = new LibraryRenderDiagnostics(WritePrivate);
         private readonly object gate = new object();
         private readonly Action<byte[]> persist;
         private readonly Queue<string> events = new Queue<string>();
