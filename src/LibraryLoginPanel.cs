@@ -25,10 +25,6 @@ namespace LanneVo.Windows
             email = new TextBox();
             password = new TextBox();
             message = new Label();
-            title = new Label();
-            emailLabel = new Label();
-            passwordLabel = new Label();
-            signup = new LinkLabel();
             card = new Panel();
 
             Dock = DockStyle.Fill;
