@@ -152,14 +152,14 @@ namespace LanneVo.Windows
                             // 600 and a native width of 612, a tile at x=100 with width 200
                             // becomes x=102 with width 204.
                             options.SourceRect=new Rect(x*scaleX,y*scaleY,width*scaleX,height*scaleY);
-                            int nativeWidth=await MeasureRasterAsync(page,native,lease,cancellation).ConfigureAwait(false);
+                            int probeWidth=await MeasureRasterAsync(page,native,lease,cancellation).ConfigureAwait(false);
                             // The probe gives produced pixels per 100 requested, so the request is
                             // scaled down to land on outputWidth. For example, a probe width of
                             // 150 and an outputWidth of 1200 give a request of 800, which should
                             // come back as 1200. Height uses the same probe width because the
                             // probe is square.
-                            int requestedWidth=(int)Math.Max(1,((long)outputWidth*100)/nativeWidth);
-                            int requestedHeight=(int)Math.Max(1,((long)outputHeight*100)/nativeWidth);
+                            int requestedWidth=(int)Math.Max(1,((long)outputWidth*100)/probeWidth);
+                            int requestedHeight=(int)Math.Max(1,((long)outputHeight*100)/probeWidth);
                             options.DestinationWidth=(uint)requestedWidth;options.DestinationHeight=(uint)requestedHeight;
                             using(InMemoryRandomAccessStream output=new InMemoryRandomAccessStream())
                             {
@@ -180,20 +180,20 @@ namespace LanneVo.Windows
                                 // Floor and ceiling of requested*probe/100 allow for the integer
                                 // division above. With a request of 801 and a probe of 150 the
                                 // result must be 1201 or 1202.
-                                long lowerWidth=(long)requestedWidth*nativeWidth/100,upperWidth=((long)requestedWidth*nativeWidth+99)/100,
-                                     lowerHeight=(long)requestedHeight*nativeWidth/100,upperHeight=((long)requestedHeight*nativeWidth+99)/100;
+                                long lowerWidth=(long)requestedWidth*probeWidth/100,upperWidth=((long)requestedWidth*probeWidth+99)/100,
+                                     lowerHeight=(long)requestedHeight*probeWidth/100,upperHeight=((long)requestedHeight*probeWidth+99)/100;
                                 // Decoded size at 4 bytes per pixel must also fit the limit. That
                                 // is 2048*2048*4 = 16 MiB per tile, and 4800*4800*4 = 92,160,000
                                 // bytes per preview.
                                 if(actualWidth<lowerWidth||actualWidth>upperWidth||actualHeight<lowerHeight||actualHeight>upperHeight||
-                                        (long)actualWidth>returnedMaximum||(long)actualHeight>returnedMaximum||
+                                        actualWidth>returnedMaximum||actualHeight>returnedMaximum||
                                         (long)actualWidth*actualHeight*4>outputLimit)
                                     RejectPng(PngFailureReason.Dimensions,outputWidth,outputHeight,
                                         (int)Math.Min(actualWidth,100001u),(int)Math.Min(actualHeight,100001u),pageNumber);
                                 // A result that is in range but off by a pixel is transcoded to
                                 // the exact size, so callers always get outputWidth by
                                 // outputHeight.
-                                if((long)actualWidth!=outputWidth||(long)actualHeight!=outputHeight)
+                                if(actualWidth!=outputWidth||actualHeight!=outputHeight)
                                 {
                                     // The phase goes back to PdfReadPng so that a failure during
                                     // normalization is logged against reading, not verifying.
@@ -233,7 +233,7 @@ namespace LanneVo.Windows
                 uint width,height;PngDimensions(bytes,probeSide,probeSide,0,out width,out height);
                 // The probe must come back square, at between 1 and 5 times the 100 pixels
                 // requested. Anything else makes the scale correction above unreliable.
-                if(width!=height||width<100||width>500)throw new InvalidDataException("Unsupported PDF raster scale.");
+                if(width!=height||width<probeSide||width>500)throw new InvalidDataException("Unsupported PDF raster scale.");
                 return (int)width;
             }
         }
@@ -260,7 +260,7 @@ namespace LanneVo.Windows
         {
             uint actualWidth,actualHeight;PngDimensions(bytes,width,height,page,out actualWidth,out actualHeight);
             // Values shown in diagnostics are capped at 100001 so the int casts cannot overflow.
-            if((long)actualWidth!=width||(long)actualHeight!=height)RejectPng(PngFailureReason.Dimensions,width,height,
+            if(actualWidth!=width||actualHeight!=height)RejectPng(PngFailureReason.Dimensions,width,height,
                 (int)Math.Min(actualWidth,100001u),(int)Math.Min(actualHeight,100001u),page);
         }
         static void RejectPng(PngFailureReason reason,int w,int h,int actualW,int actualH,int page)
