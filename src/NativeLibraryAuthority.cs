@@ -471,7 +471,7 @@ namespace LanneVo.Windows {
             Require(!double.IsNaN(deadline) && !double.IsInfinity(deadline) &&
                 deadline > Now() && deadline - Now() <= 600);
             await serial.WaitAsync(cancellation).ConfigureAwait(false);
-            long valueGeneration = -1L;
+            long grantGeneration = -1L;
             try {
                 Selection(selection, cancellation);
                 await EnsureSession(deadline, cancellation).ConfigureAwait(false);
@@ -489,7 +489,7 @@ namespace LanneVo.Windows {
                 lock (gate) {
                     token = access;
                     epoch = this.epoch;
-                    valueGeneration = generation;
+                    grantGeneration = generation;
                 }
                 var bytes = await api.PostAsync(
                     "/v1/library/grants", request, token, deadline, cancellation).ConfigureAwait(false);
@@ -521,7 +521,7 @@ namespace LanneVo.Windows {
                     grantLifetime > 0 && grantLifetime <= 600 &&
                     Opaque(grantToken) && assetUrl == Origin + "/v1/library/assets/" + descriptor.Id);
                 lock (gate) {
-                    Require(generation == valueGeneration && access == token && epoch == this.epoch);
+                    Require(generation == grantGeneration && access == token && epoch == this.epoch);
                     // A grant never outlives its session. With transitionStarted 1000, expiresIn
                     // 600 and accessUntil 1300, it expires at 1300.
                     var expires = Math.Min(transitionStarted + grantLifetime, accessUntil);
@@ -544,11 +544,11 @@ namespace LanneVo.Windows {
                         });
                     // Each grant is tied to this generation, so any later transition makes
                     // Validate reject it.
-                    grants.Add(grant, valueGeneration);
+                    grants.Add(grant, grantGeneration);
                     return grant;
                 }
             } catch (NativeLibraryException exception) {
-                if (exception.Code == NativeLibraryError.Denied) Forget(valueGeneration);
+                if (exception.Code == NativeLibraryError.Denied) Forget(grantGeneration);
                 else if (exception.Code == NativeLibraryError.UpdateRequired) RetireForUpdate();
                 throw;
             } finally { serial.Release(); }
