@@ -11,8 +11,8 @@ namespace LanneVo.Windows
         internal static WindowsLibraryHostConfiguration Create()
         {
             System.Reflection.Assembly assembly = typeof(LibraryBootstrap).Assembly;
-            byte[] index = Read(assembly, "LanneVo.Catalog.index.json", 2 * 1024 * 1024);
-            byte[] catalog = Read(assembly, "LanneVo.Catalog.delivery.json", 4 * 1024 * 1024);
+            byte[] index = Read(assembly, "LanneVo.Catalog.index.json", WindowsLibraryCatalog.MaximumIndexBytes);
+            byte[] catalog = Read(assembly, "LanneVo.Catalog.delivery.json", WindowsLibraryCatalog.MaximumDeliveryBytes);
             // Having neither resource means no library is configured. Having only one is a broken
             // build, so that case throws rather than running with half a catalog.
             if (index == null && catalog == null)

@@ -643,10 +643,10 @@ namespace LanneVo.Windows
         {
             switch (request.Kind)
             {
-                case ResourceRequestKind.Index: return 2 * 1024 * 1024;
+                case ResourceRequestKind.Index: return WindowsLibraryCatalog.MaximumIndexBytes;
                 case ResourceRequestKind.Quality:
                 case ResourceRequestKind.Orientation:
-                case ResourceRequestKind.GeometryAliases: return 4 * 1024 * 1024;
+                case ResourceRequestKind.GeometryAliases: return WindowsLibraryCatalog.MaximumDeliveryBytes;
                 case ResourceRequestKind.Board: return 16 * 1024 * 1024;
                 case ResourceRequestKind.Geometry: return WindowsGeometryDecoder.MaximumResponseBytes;
                 case ResourceRequestKind.Render: return 128 * 1024 * 1024;
